@@ -61,7 +61,7 @@ namespace ElbeVio.Portal
         public Tab NewTab(string url, bool select = true, bool openerPopup = false)
         {
             // A tab opened for a popup, or with no URL, starts without an address.
-            var tab = new Tab(this, openerPopup || url == null ? null : ToAddress(url), PrivateMode);
+            var tab = new Tab(this, openerPopup || url == null ? null : ToAddress(url), PrivateMode, openerPopup);
             _tabs.Add(tab);
             Pages.Children.Add(tab.View);
             TabStrip.Children.Add(tab.Header);

@@ -44,7 +44,7 @@ public sealed class Tab
     private readonly TextBlock _headerTitle;
     private readonly Image _headerIcon;
 
-    public Tab(MainWindow win, string? url, bool privateMode)
+    public Tab(MainWindow win, string? url, bool privateMode, bool popup)
     {
         _win = win;
         View = new WebView2
@@ -87,7 +87,7 @@ public sealed class Tab
         Header.MouseUp += (_, e) => { if (e.ChangedButton == MouseButton.Middle) _win.CloseTab(this); };
 
         // Started in the constructor; callers await Ready before touching Core.
-        Ready = InitAsync(url);
+        Ready = InitAsync(url, popup);
     }
 
     public void SetSelected(bool selected)
@@ -98,7 +98,7 @@ public sealed class Tab
         View.Visibility = selected ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private async Task InitAsync(string? url)
+    private async Task InitAsync(string? url, bool popup)
     {
         await View.EnsureCoreWebView2Async(null);
         var c = View.CoreWebView2!;
@@ -144,8 +144,9 @@ public sealed class Tab
         c.DownloadStarting += OnDownloadStarting;
         c.WebMessageReceived += OnWebMessage;
 
+        // A popup's view stays unnavigated: WebView2 takes only such a view as the NewWindow.
         if (url is not null) Navigate(url);
-        else ShowStartPage();
+        else if (!popup) ShowStartPage();
     }
 
     /// <summary>
