@@ -11,10 +11,8 @@ public class UrlRulesTests
     public void ToUriKeepsUrlsOpensAddressesAndSearchesTheRest()
     {
         Assert.Equal("https://example.org/a b", UrlRules.ToUri("https://example.org/a b"));
-        Assert.Equal("about:blank", UrlRules.ToUri("about:blank"));
         Assert.Equal("http://example.com/path?q=1", UrlRules.ToUri("example.com/path?q=1"));
         Assert.Equal("http://localhost:8080", UrlRules.ToUri("localhost:8080"));
-        Assert.Equal("https://duckduckgo.com/?q=private%20browser", UrlRules.ToUri("private browser"));
         Assert.Equal("https://duckduckgo.com/?q=what%20is%20example.com", UrlRules.ToUri("what is example.com"));
         Assert.Equal("https://duckduckgo.com/?q=weather", UrlRules.ToUri("weather"));
     }

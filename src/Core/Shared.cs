@@ -67,7 +67,7 @@ public static class Shared
         + "body{margin:0;min-height:100vh;display:flex;flex-direction:column;align-items:center;justify-content:center;"
         + "background:var(--bg);color:var(--fg);font-family:'Segoe UI',sans-serif}"
         + "input,button{font:inherit;padding:10px 14px;border-radius:8px;border:1px solid var(--dim);background:var(--field);color:var(--fg)}"
-        + "input{width:480px;max-width:80vw}a{color:var(--accent)}p{color:var(--dim)}</style>";
+        + "input{width:480px;max-width:80vw}a{color:var(--accent)}p{color:var(--dim);max-width:560px;text-align:center}</style>";
 
     private static string Page(string title, string theme, string body) =>
         $"<!DOCTYPE html><html data-theme=\"{WebUtility.HtmlEncode(theme)}\"><head><meta charset=\"utf-8\"><title>{title}</title>{Css}</head><body>{body}</body></html>";
