@@ -74,7 +74,7 @@ public static class Shared
 
     /// <summary>The new-tab page: the app's name and a search box.</summary>
     public static string StartPage(string theme) => Page("New Tab", theme,
-        "<h1>ElbeVio Portal</h1><form action=\"https://duckduckgo.com/\" method=\"get\">"
+        $"<h1>ElbeVio Portal</h1><form action=\"{HomeUrl}\" method=\"get\">"
         + "<input name=\"q\" placeholder=\"Search with DuckDuckGo\" autofocus></form>");
 
     /// <summary>The HTTPS-only warning for a host that has no secure connection.</summary>

@@ -47,7 +47,7 @@ public static class UrlRules
         string host = text.Split('/', ':', '?')[0];
         if (!text.Any(char.IsWhiteSpace) && (host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || host.Contains('.')))
             return "http://" + text; // the navigation upgrades it to https
-        return "https://duckduckgo.com/?q=" + Uri.EscapeDataString(text);
+        return Shared.HomeUrl + "?q=" + Uri.EscapeDataString(text);
     }
 
     /// <summary>The lower-case host of an absolute URL; "" for about:, data: or no URL at all.</summary>
