@@ -387,7 +387,8 @@ public sealed class Tab
             // property is ignored.
             if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("t", out var typeEl)) return;
             string? key = root.TryGetProperty("k", out var k) && k.ValueKind == JsonValueKind.String ? k.GetString() : null;
-            switch (typeEl.GetString())
+            // A "t" that is not a string falls to default rather than throwing from GetString.
+            switch (typeEl.ValueKind == JsonValueKind.String ? typeEl.GetString() : null)
             {
                 // Only known keys are recorded, so a page cannot fill the report with arbitrary
                 // strings.
