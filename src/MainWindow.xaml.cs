@@ -406,7 +406,7 @@ namespace ElbeVio.Portal
             string scope = PrivateMode ? "this private window" : "ElbeVio Portal. You'll be signed out of websites. Bookmarks are kept";
             if (MessageBox.Show(this, $"Delete cookies, site storage, cache and saved site logins for {scope}?",
                     "Clear browsing data", MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel) != MessageBoxResult.OK) return;
-            // No view yet, or a failed clear, deleted nothing: say so rather than claim success.
+            // With no view nothing is cleared, and a failed clear may leave data behind: neither is a success.
             var core = _current?.Core;
             ClearDataAsync(core).ContinueWith(t => Dispatcher.Invoke(() => Toast(core != null && t.IsCompletedSuccessfully
                 ? "Browsing data cleared" : "Browsing data could not be cleared. Try again.")));
