@@ -196,11 +196,11 @@ public sealed class Tab
         // Document requests are never blocked here, only subresources of known trackers that are
         // third-party to the page.
         if (e.ResourceContext != CoreWebView2WebResourceContext.Document
-            && UrlRules.TrackerCategory(url) is (var bKind, var bVendor)
+            && UrlRules.TrackerCategory(url) is (var category, var vendor)
             && UrlRules.IsThirdParty(url, pageHost))
         {
             Block(e);
-            if (App.Store.Settings.TrackingReport) { Report.AddBlocked(bKind, bVendor); _win.ReportChanged(this); }
+            if (App.Store.Settings.TrackingReport) { Report.AddBlocked(category, vendor); _win.ReportChanged(this); }
             return;
         }
 
