@@ -288,7 +288,7 @@ namespace ElbeVio.Portal
         {
             // With no tab, an empty report is shown.
             var report = _current?.Report ?? new TrackingReport();
-            ReportHost.Text = _current?.DisplayUri is { Length: > 0 } uri ? UrlRules.Host(_current.DisplayUri) : "New tab";
+            ReportHost.Text = _current?.DisplayUri is { Length: > 0 } uri ? UrlRules.Host(uri) : "New tab";
             ReportBody.Children.Clear();
 
             Section($"Blocked trackers ({report.Blocked.Count})",
