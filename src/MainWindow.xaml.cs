@@ -70,7 +70,7 @@ namespace ElbeVio.Portal
             tab.Ready.ContinueWith(_ => Dispatcher.Invoke(() =>
             {
                 if (tab.Core == null) return;
-                tab.Core.ProcessFailed += (_, e) => Toast("This page stopped working. Reload to try again.");
+                tab.Core.ProcessFailed += (_, _) => Toast("This page stopped working. Reload to try again.");
                 // Routes the view's own key events through OnKey so shortcuts also work while the
                 // page has focus.
                 WireKeys(tab);
@@ -201,7 +201,7 @@ namespace ElbeVio.Portal
         private void ThemePill_Click(object s, RoutedEventArgs e)
         {
             var menu = new ContextMenu { PlacementTarget = ThemePill, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-            foreach (var (id, label, mark) in Themes)
+            foreach (var (id, label, _) in Themes)
             {
                 var item = new MenuItem { Header = label, IsCheckable = true, IsChecked = App.Store.Settings.Theme == id };
                 item.Click += (_, _) => App.SetTheme(id);
